@@ -1,5 +1,7 @@
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(MorePlayers.Core), MorePlayers.Core.ModName, MorePlayers.Core.ModVersion, "pelvitor")]
+
 namespace MorePlayers;
 
 public class Core : MelonMod

@@ -37,6 +37,7 @@ namespace MorePlayers
                     "Most players allowed in a hosted session, including the host. The game's default is 4. Only the host needs this mod; takes effect the next time you host.",
                     new AcceptableValueRange<int>(1, 64),
                     new ConfigurationManagerAttributes { DispName = "Max players" }));
+            MaxPlayers.SettingChanged += (_, _) => Patches.MaxPlayersCap.ApplyLive();
 
             // Multiplier is 1 + value × (players − 4); at 0.25 with 8 players that is 1 + 0.25 × 4
             // = 2, so waves double.

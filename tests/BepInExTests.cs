@@ -111,6 +111,8 @@ namespace MorePlayers.Tests
             var difficulty = Run(6);
             Assert.Equal(3.2f, difficulty.forgeCostMultiplier, 3); // (1 + 0.1 × 6) × 2
             Assert.Equal(2.25f, difficulty.NetworksyncPlayerFactor);
+            difficulty.SetPlayerCount(5);
+            Assert.Equal(3.2f, difficulty.forgeCostMultiplier, 3); // a player leaving keeps the highest count
         }
 
         [Fact]
@@ -124,6 +126,7 @@ namespace MorePlayers.Tests
             difficulty.SetPlayerCount(6);
             Assert.Equal(1.6f, difficulty.forgeCostMultiplier, 3); // 6.16 players stays at the real 6
             Plugin.ForgeCostMultiplier.Value = 2f;
+            difficulty.OnStartServer();
             difficulty.SetPlayerCount(4);
             Assert.Equal(1.4f, difficulty.forgeCostMultiplier, 3);
         }

@@ -45,8 +45,9 @@ namespace MorePlayers.Patches
                 Scaling.RealPlayerCount = playerCount;
 
             // Runs after recording, so RealPlayerCount stays the true count even when the game is
-            // shown a larger one.
-            playerCount = ReportedForgeCount(__instance, playerCount);
+            // shown a larger one. Past 4 the game is shown the highest count, so the forge cost
+            // does not drop either.
+            playerCount = ReportedForgeCount(__instance, Scaling.ExtraPlayers > 0 ? Scaling.RealPlayerCount : playerCount);
         }
 
         private static void Postfix(DifficultyManager __instance)

@@ -74,9 +74,10 @@ internal static class OpenInviteUIPatch
             if (__instance._lobbyID == 0UL)
             {
                 Core.Log.Msg("Not currently in a lobby, creating one...");
-                // Creation is asynchronous, so _lobbySteamID below may still be the empty ID at
-                // this point.
+                // Creation is asynchronous, so _lobbySteamID is still the empty ID at this point;
+                // the dialog opens on the next call, once the lobby exists.
                 SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, cap);
+                return false;
             }
 
             // Members are counted against our cap instead of the game's default.

@@ -74,7 +74,7 @@ namespace MorePlayers.Patches
             var multiplier = Plugin.ForgeCostMultiplier.Value;
             // At 4 or fewer players, or a multiplier of 1, the game's count is passed through
             // unchanged.
-            if (playerCount <= 4 || multiplier <= 1f)
+            if (playerCount <= Scaling.VanillaMaxPlayers || multiplier <= 1f)
                 return playerCount;
 
             var basePart = BaseForgeScaling(manager);

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using MorePlayers;
 using Ox1;
 
 namespace MorePlayers.Patches

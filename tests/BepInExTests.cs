@@ -48,7 +48,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J1_LoadsBindsEverySettingPatchesAndUnloads()
+        public void LoadsBindsEverySettingPatchesAndUnloads()
         {
             Assert.Contains("MorePlayers 0.2.0 loaded (max players 8)", Output.ToString());
             var saved = File.ReadAllText(ConfigPath);
@@ -68,7 +68,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J2_ConnectionCapIsTheSettingAtAwakeAndAgainAtHostLobby()
+        public void ConnectionCapIsTheSettingAtAwakeAndAgainAtHostLobby()
         {
             _network = Add<StoneWardsNetworkManager>();
             Assert.Equal(8, _network.maxConnections);
@@ -79,7 +79,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J3_HubLabelCountsUpToTheCapOnlyInAHostedGame()
+        public void HubLabelCountsUpToTheCapOnlyInAHostedGame()
         {
             Assert.Equal("1/1", Add<HubPlayersNameHolder>().Label(1));
             Host();
@@ -87,7 +87,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J4_CombatScalesWithTheHighestRealCountOfTheRun()
+        public void CombatScalesWithTheHighestRealCountOfTheRun()
         {
             Host();
             var difficulty = Run(4);
@@ -104,7 +104,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J5_ForgeCostGrowsByTheMultiplierWhileCombatFollowsTheRealCount()
+        public void ForgeCostGrowsByTheMultiplierWhileCombatFollowsTheRealCount()
         {
             Host();
             Plugin.ForgeCostMultiplier.Value = 2f;
@@ -132,7 +132,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J6_WaveCountsScaleWhileBossesAndTheWaveAssetStay()
+        public void WaveCountsScaleWhileBossesAndTheWaveAssetStay()
         {
             Host();
             Run(8); // 1 + 0.25 × 4 = twice the enemies
@@ -145,7 +145,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J7_MiningBarrelsAndDropsYieldExtrasThatYieldNoMore()
+        public void MiningBarrelsAndDropsYieldExtrasThatYieldNoMore()
         {
             Host();
             Run(8);
@@ -163,7 +163,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J8_OnlineLobbyTakesTheSettingAndItsLiveChange()
+        public void OnlineLobbyTakesTheSettingAndItsLiveChange()
         {
             OnlineLobbyManager.RequestCreateLobby();
             Assert.Equal(8, OnlineLobbyManager.LobbySlots);

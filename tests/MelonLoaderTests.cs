@@ -56,7 +56,7 @@ namespace MorePlayers.Tests
             _breakPatching ? throw new InvalidOperationException("game member changed") : code;
 
         [Fact]
-        public void J9_LoadsThroughMelonInfoAndClampsAnEditedCap()
+        public void LoadsThroughMelonInfoAndClampsAnEditedCap()
         {
             Assert.Contains("MorePlayers 0.1.0 loaded (max players 8)", Output.ToString());
             Assert.Contains("MaxPlayers = 8", File.ReadAllText("UserData/MelonPreferences.cfg"));
@@ -70,7 +70,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J9_AFailedPatchUndoesEveryPatch()
+        public void AFailedPatchUndoesEveryPatch()
         {
             _mod.HarmonyInstance.UnpatchSelf();
             var other = new Harmony("another mod");
@@ -91,7 +91,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J10_SteamLobbyLimitIsTheCapSoFriendsPastFourJoin()
+        public void SteamLobbyLimitIsTheCapSoFriendsPastFourJoin()
         {
             var id = Host(8)._lobbyService._lobbySteamID;
             Assert.Equal(8, SteamMatchmaking.GetLobbyMemberLimit(id));
@@ -100,7 +100,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J11_MemberListHoldsEveryMemberEvenPastALoweredCap()
+        public void MemberListHoldsEveryMemberEvenPastALoweredCap()
         {
             var service = Host(8)._lobbyService;
             service.UpdateLobbyMembers();
@@ -114,7 +114,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J12_InviteCreatesALobbyOpensBelowTheCapAndRefusesAtIt()
+        public void InviteCreatesALobbyOpensBelowTheCapAndRefusesAtIt()
         {
             Add<Lobby>()._lobbyService.OpenInviteUI();
             Assert.Contains("Not currently in a lobby, creating one...", Output.ToString());
@@ -128,7 +128,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J13_TransportLimitRisesToTheCapOnServerStartOnly()
+        public void TransportLimitRisesToTheCapOnServerStartOnly()
         {
             var transport = Add<FishySteamworks>();
             transport.StartConnection(false);
@@ -138,7 +138,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J14_LobbyScreenHasATileAMemberUpToTheCap()
+        public void LobbyScreenHasATileAMemberUpToTheCap()
         {
             var lobby = Host(6);
             var screen = Add<LobbyInterface>();
@@ -176,7 +176,7 @@ namespace MorePlayers.Tests
         }
 
         [Fact]
-        public void J15_LiveCapChangeReachesSteamTransportAndScreenAndLoweringKeepsRoom()
+        public void LiveCapChangeReachesSteamTransportAndScreenAndLoweringKeepsRoom()
         {
             var id = Host(8)._lobbyService._lobbySteamID;
             var transport = Add<FishySteamworks>();
